@@ -39,3 +39,12 @@ internal static class Palette
     public static readonly Brush Bootloader = Freeze("#7A5BD6");
     public static readonly Brush Empty = Freeze("#262B38");
 }
+
+/// <summary>What a map cell holds: free or used application memory, the bootloader's area, or file data inside it.</summary>
+public enum MapCellKind
+{
+    Free,
+    Used,
+    Bootloader,
+    Outside,
+}

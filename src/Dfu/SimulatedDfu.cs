@@ -154,38 +154,40 @@ public sealed class SimulatedDfu : IDfuTransport
     private void Execute()
     {
         _state = DfuStatus.DownloadIdle;
-        var command = _download;
-        uint address = command.Length == 5 ? BinaryPrimitives.ReadUInt32LittleEndian(command.AsSpan(1)) : 0;
         if (_block >= 2)
         {
-            address = _pointer + (uint)(_block - 2) * _part.TransferSize;
-            if (!InFlash(address, command.Length))
+            var address = _pointer + (uint)(_block - 2) * _part.TransferSize;
+            if (!InFlash(address, _download.Length))
             {
                 Fail(ErrTarget);
                 return;
             }
             // Writing only clears bits, as flash does; only an erase sets them again.
-            for (var i = 0; i < command.Length; i++)
+            for (var i = 0; i < _download.Length; i++)
             {
-                _flash[address - FlashStart + i] &= command[i];
+                _flash[address - FlashStart + i] &= _download[i];
             }
         }
-        else if (command is [EraseCommand])
+        else if (_download is [EraseCommand])
         {
             Array.Fill(_flash, (byte)0xFF);
         }
-        else if (command.Length == 5 && command[0] is SetAddressCommand or EraseCommand && !InFlash(address, 1))
+        else if (_download is [SetAddressCommand or EraseCommand, _, _, _, _])
         {
-            Fail(ErrTarget);
-        }
-        else if (command.Length == 5 && command[0] == SetAddressCommand)
-        {
-            _pointer = address;
-        }
-        else if (command.Length == 5 && command[0] == EraseCommand)
-        {
-            var page = address - (address - FlashStart) % _part.PageSize;
-            Array.Fill(_flash, (byte)0xFF, (int)(page - FlashStart), (int)_part.PageSize);
+            var address = BinaryPrimitives.ReadUInt32LittleEndian(_download.AsSpan(1));
+            if (!InFlash(address, 1))
+            {
+                Fail(ErrTarget);
+            }
+            else if (_download[0] == SetAddressCommand)
+            {
+                _pointer = address;
+            }
+            else
+            {
+                var page = address - (address - FlashStart) % _part.PageSize;
+                Array.Fill(_flash, (byte)0xFF, (int)(page - FlashStart), (int)_part.PageSize);
+            }
         }
         else
         {

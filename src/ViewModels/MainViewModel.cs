@@ -199,7 +199,9 @@ public sealed class MainViewModel : ObservableObject
         _scanTimer.Stop();
         _rescanTimer.Stop();
         _cancel?.Cancel();
-        _target?.Dispose();
+        // During an operation the worker thread still uses the target after the cancel, so it is
+        // not disposed under it; the process's exit closes its handles.
+        if (!IsBusy) _target?.Dispose();
     }
 
     // ——— Connection ———
@@ -379,7 +381,7 @@ public sealed class MainViewModel : ObservableObject
         if (dialog.ShowDialog() == true) LoadHex(dialog.FileName);
     }
 
-    public void LoadHex(string path)
+    public bool LoadHex(string path)
     {
         try
         {
@@ -389,20 +391,25 @@ public sealed class MainViewModel : ObservableObject
         catch (Exception ex)
         {
             AddLog(LogLevel.Error, $"Cannot read {Path.GetFileName(path)}: {ex.Message}");
-            return;
+            return false;
         }
         foreach (string p in new[] { nameof(HasHex), nameof(HexName), nameof(HexFolder), nameof(HexSummary) }) OnPropertyChanged(p);
         RefreshHexChecks();
         CommandManager.InvalidateRequerySuggested();
+        return true;
     }
 
-    private void ReloadIfChanged()
+    /// <summary>
+    /// False when the changed file cannot be read: the data kept from before is no longer the file's.
+    /// </summary>
+    private bool ReloadIfChanged()
     {
         if (_hex is not null && File.Exists(_hex.Path) && File.GetLastWriteTimeUtc(_hex.Path) != _hex.LastWriteTimeUtc)
         {
             AddLog(LogLevel.Info, "The file changed on disk: reloading it.");
-            LoadHex(_hex.Path);
+            return LoadHex(_hex.Path);
         }
+        return true;
     }
 
     /// <summary>
@@ -436,13 +443,13 @@ public sealed class MainViewModel : ObservableObject
         MemoryLayout layout = MapLayout;
         uint start = layout.Start;
         // Bytes per map cell, at least 1. Example: a 0x2000-byte flash gives 8192 / 96 = 85 bytes
-        // per cell.
+        // per cell; the last cell also holds the remainder up to the end of flash.
         uint size = Math.Max(1u, (layout.End - start) / MapCells);
         bool separate = layout.AppStart > layout.Start;
         for (int i = 0; i < MapCells; i++)
         {
-            uint from = start + (uint)i * size, to = from + size;
-            int bytes = _hex?.CountIn(from, size) ?? 0;
+            uint from = start + (uint)i * size, to = i == MapCells - 1 ? Math.Max(from + size, layout.End) : from + size;
+            int bytes = _hex?.CountIn(from, to - from) ?? 0;
             // A cell is in the bootloader area only if it ends at or below AppStart. A cell that
             // crosses AppStart is shown as application memory.
             MapCellKind kind = separate && to <= layout.AppStart ? (bytes > 0 ? MapCellKind.Outside : MapCellKind.Bootloader)
@@ -491,11 +498,10 @@ public sealed class MainViewModel : ObservableObject
     {
         if (_target is null) return;
         // The file is reloaded if it changed on disk, and its checks are rerun. The operation
-        // stops if the new contents fail those checks.
+        // stops if the new contents cannot be read or fail those checks.
         if (name is "Program" or "Verify")
         {
-            ReloadIfChanged();
-            if (!HexUsable) return;
+            if (!ReloadIfChanged() || !HexUsable) return;
         }
 
         IsBusy = true;

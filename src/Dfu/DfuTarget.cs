@@ -105,7 +105,7 @@ public sealed class DfuTarget : ITarget, IDisposable
 
     public int CodeBytes(HexFile hex) => hex.CountIn(_flash.Start, _flash.Size);
 
-    public (string?, List<string>) Check(HexFile hex, ProgramOptions options)
+    public (string? Error, List<string> Notes) Check(HexFile hex, ProgramOptions options)
     {
         var notes = new List<string>();
         var inFlash = CodeBytes(hex);

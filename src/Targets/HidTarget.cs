@@ -87,7 +87,7 @@ public sealed class HidTarget : ITarget
     public int CodeBytes(HexFile hex) =>
         _device.ProgramRegions.Sum(r => hex.CountIn(r.Address, r.Length));
 
-    public (string Title, List<string> Problems) Check(HexFile hex, ProgramOptions options) =>
+    public (string? Error, List<string> Notes) Check(HexFile hex, ProgramOptions options) =>
         Programmer.Check(hex, _device, options);
 
     /// <summary>

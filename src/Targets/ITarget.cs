@@ -60,8 +60,8 @@ public interface ITarget : IDisposable
     /// <summary>Bytes of program memory this HEX file fills.</summary>
     int CodeBytes(HexFile hex);
 
-    /// <summary>Checks the file against this part, with a title and the problems found.</summary>
-    (string Title, List<string> Problems) Check(HexFile hex, ProgramOptions options);
+    /// <summary>Checks the file against this part: an error when it is unusable, and notes worth showing.</summary>
+    (string? Error, List<string> Notes) Check(HexFile hex, ProgramOptions options);
 
     /// <summary>Erase, write, verify.</summary>
     void Program(HexFile hex, ProgramOptions options, OperationContext context);

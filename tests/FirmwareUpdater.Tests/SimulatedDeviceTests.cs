@@ -171,13 +171,13 @@ public sealed class SimulatedDeviceTests
     [InlineData("pic18", "The file has no data for this device's program memory.", 0x300000u)]
     [InlineData("stm32", "The firmware is larger than this chip's flash (128 KB)", 0x08000000u, 0x08020000u)]
     [InlineData("stm32", "The file has no data for this chip's flash (0x08000000 – 0x0801FFFF).", 0x1FFFF800u)]
-    public void CheckRefusesFilesThatDoNotFitThePart(string profile, string error, params uint[] addresses)
+    public void CheckRefusesFilesThatDoNotFitThePart(string profile, string expected, params uint[] addresses)
     {
         using var target = Connect(profile);
 
-        var (title, _) = target.Check(Hex(addresses.Select(a => (a, new byte[] { 1, 2 })).ToArray()), Plain);
+        var (error, _) = target.Check(Hex(addresses.Select(a => (a, new byte[] { 1, 2 })).ToArray()), Plain);
 
-        Assert.StartsWith(error, title);
+        Assert.StartsWith(expected, error);
     }
 
     [Fact]

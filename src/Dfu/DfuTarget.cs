@@ -8,16 +8,16 @@ public sealed class DfuTarget : ITarget, IDisposable
 {
     private readonly DfuSeDevice _dfu;
     private readonly DfuSeLayout _flash;
-    private readonly DfuDescriptors _d;
+    private readonly DfuDescriptors _descriptors;
     private readonly int _transfer;
 
     private DfuTarget(IDfuTransport transport, DfuSeLayout flash)
     {
         _dfu = new DfuSeDevice(transport);
-        _d = transport.Descriptors;
+        _descriptors = transport.Descriptors;
         _flash = flash;
         // A reported transfer size of 0 or above 4096 falls back to 1024 bytes.
-        _transfer = _d.TransferSize is > 0 and <= 4096 ? _d.TransferSize : 1024;
+        _transfer = _descriptors.TransferSize is > 0 and <= 4096 ? _descriptors.TransferSize : 1024;
         Layout = new MemoryLayout(flash.Start, flash.End, flash.Start);
     }
 
@@ -53,7 +53,7 @@ public sealed class DfuTarget : ITarget, IDisposable
         }
     }
 
-    private bool IsApm32 => _d.VendorId == KnownDfuBootloaders.Apm32.VendorId;
+    private bool IsApm32 => _descriptors.VendorId == KnownDfuBootloaders.Apm32.VendorId;
 
     /// <summary>
     /// The first sector's size is taken as the page size, so the layout needs at least one sector.
@@ -66,7 +66,7 @@ public sealed class DfuTarget : ITarget, IDisposable
         {
             var kb = _flash.Size / 1024u;
             if (IsApm32) return kb == 128u ? "APM32F072" : $"APM32 ({kb} KB flash)";
-            if (_d.VendorId == KnownDfuBootloaders.Stm32.VendorId)
+            if (_descriptors.VendorId == KnownDfuBootloaders.Stm32.VendorId)
             {
                 return (kb, PageSize) switch
                 {
@@ -75,7 +75,7 @@ public sealed class DfuTarget : ITarget, IDisposable
                     _ => $"STM32 ({kb} KB flash)",
                 };
             }
-            return $"DFU device {_d.VendorId:X4}:{_d.ProductId:X4}";
+            return $"DFU device {_descriptors.VendorId:X4}:{_descriptors.ProductId:X4}";
         }
     }
 
@@ -84,7 +84,7 @@ public sealed class DfuTarget : ITarget, IDisposable
     /// gives "1.1".
     /// </summary>
     public string BootloaderVersion =>
-        "ROM, DFU " + (_d.DfuVersion == 0x011A ? "1.1a" : $"{_d.DfuVersion >> 8}.{_d.DfuVersion >> 4 & 15}");
+        "ROM, DFU " + (_descriptors.DfuVersion == 0x011A ? "1.1a" : $"{_descriptors.DfuVersion >> 8}.{_descriptors.DfuVersion >> 4 & 15}");
 
     public MemoryLayout Layout { get; }
 
@@ -99,7 +99,7 @@ public sealed class DfuTarget : ITarget, IDisposable
         new TargetDetail("Family", IsApm32 ? "APM32 (Geehy)" : "STM32 (STMicroelectronics)"),
         new TargetDetail("Flash", $"0x{_flash.Start:X8} – 0x{_flash.End - 1u:X8}  ({DfuSeLayout.SizeText(_flash.Size)})"),
         new TargetDetail("Erase pages", _flash.PagesText),
-        new TargetDetail("Bootloader", $"{(_d.Product.Length > 0 ? _d.Product.Trim() : "ROM DFU")} (USB {_d.VendorId:X4}:{_d.ProductId:X4}, rev {_d.BcdDevice:X4})"),
+        new TargetDetail("Bootloader", $"{(_descriptors.Product.Length > 0 ? _descriptors.Product.Trim() : "ROM DFU")} (USB {_descriptors.VendorId:X4}:{_descriptors.ProductId:X4}, rev {_descriptors.BcdDevice:X4})"),
         new TargetDetail("Transfer", $"{_transfer} bytes per block"),
     ];
 
@@ -128,7 +128,7 @@ public sealed class DfuTarget : ITarget, IDisposable
 
         if (options.EraseAll)
             notes.Add("The whole flash is erased: settings saved by the firmware are lost.");
-        else if (Pages(hex).Sum(p => (long)p.Item2) < _flash.Size)
+        else if (Pages(hex).Sum(p => (long)p.Size) < _flash.Size)
             notes.Add("Only the flash pages used by the file are erased: settings the firmware saved in other pages stay.");
 
         return (null, notes);
@@ -138,13 +138,13 @@ public sealed class DfuTarget : ITarget, IDisposable
     /// Returns (start, size) per flash page holding file data. An address inside the last added
     /// page is skipped, so each page appears once when the keys ascend.
     /// </summary>
-    private List<(uint, uint)> Pages(HexFile hex)
+    private List<(uint Start, uint Size)> Pages(HexFile hex)
     {
-        var pages = new List<(uint, uint)>();
+        var pages = new List<(uint Start, uint Size)>();
         foreach (var address in hex.Data.Keys)
         {
             if (!_flash.Contains(address)) continue;
-            if (pages.Count > 0 && address < pages[^1].Item1 + pages[^1].Item2) continue;
+            if (pages.Count > 0 && address < pages[^1].Start + pages[^1].Size) continue;
             pages.Add(_flash.PageOf(address)!.Value);
         }
         return pages;
@@ -154,9 +154,9 @@ public sealed class DfuTarget : ITarget, IDisposable
     /// Cuts each used page into transfer-sized blocks and drops blocks with no file data. A
     /// 2048-byte page at 1024 bytes per block gives two blocks. Gaps are filled with 0xFF.
     /// </summary>
-    private List<(uint, byte[])> Blocks(HexFile hex)
+    private List<(uint Address, byte[] Data)> Blocks(HexFile hex)
     {
-        var blocks = new List<(uint, byte[])>();
+        var blocks = new List<(uint Address, byte[] Data)>();
         foreach (var (pageStart, pageSize) in Pages(hex))
         {
             for (uint offset = 0; offset < pageSize; offset += (uint)_transfer)
@@ -196,13 +196,13 @@ public sealed class DfuTarget : ITarget, IDisposable
                 // Cancellation is checked only between pages, so a started page erase runs to the
                 // end.
                 c.Cancel.ThrowIfCancellationRequested();
-                var page = pages[i].Item1;
+                var page = pages[i].Start;
                 Translate(() => _dfu.ErasePage(page));
                 c.Progress.Report(new ProgressInfo("Erasing", 0.2 * (i + 1) / pages.Count));
             }
         }
 
-        c.Log(LogLevel.Info, $"Writing {blocks.Sum(b => b.Item2.Length):N0} bytes in {blocks.Count} blocks…");
+        c.Log(LogLevel.Info, $"Writing {blocks.Sum(b => b.Data.Length):N0} bytes in {blocks.Count} blocks…");
         for (var i = 0; i < blocks.Count; i++)
         {
             c.Cancel.ThrowIfCancellationRequested();
@@ -224,7 +224,7 @@ public sealed class DfuTarget : ITarget, IDisposable
         c.Progress.Report(new ProgressInfo("Verified", 1));
     }
 
-    private void VerifyBlocks(HexFile hex, List<(uint, byte[])> blocks, double start, OperationContext c)
+    private void VerifyBlocks(HexFile hex, List<(uint Address, byte[] Data)> blocks, double start, OperationContext c)
     {
         c.Log(LogLevel.Info, "Verifying…");
         var checkedBytes = 0;

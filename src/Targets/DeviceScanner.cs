@@ -70,7 +70,7 @@ public static class DeviceScanner
     static void FindHid(List<DeviceEndpoint> found)
     {
         // Filtered by the bootloader's VID/PID as it appears in the device path.
-        var needle = $"vid_{(ushort)0x04D8:x4}&pid_{(ushort)0x003C:x4}";
+        var needle = $"vid_{Protocol.VendorId:x4}&pid_{Protocol.ProductId:x4}";
         // The needle is lowercase, so the path is lowered before matching. Paths may carry VID/PID
         // in either case.
         foreach (var path in EnumerateHidPaths())

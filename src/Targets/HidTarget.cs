@@ -26,11 +26,10 @@ public sealed class HidTarget : ITarget
     /// </summary>
     public static HidTarget Open(DeviceEndpoint endpoint)
     {
-        BootloaderClient client;
         IBootloaderTransport transport = endpoint.Simulated
             ? new SimulatedBootloader()
             : new HidTransport(endpoint.Path);
-        client = new BootloaderClient(transport);
+        var client = new BootloaderClient(transport);
         try
         {
             var device = client.Query();

@@ -481,7 +481,7 @@ public sealed class MainViewModel : ObservableObject
             return new MemoryLayout(0x08000000u, 0x08000000u + flashSize, 0x08000000u);
         }
         // Uses the highest address below 0x10000, or 0 when there is none.
-        uint top = (uint)(_hex?.Data.Keys.Where(a => a < 0x10000).DefaultIfEmpty(0u).Max() ?? 0);
+        uint top = _hex?.Data.Keys.Where(a => a < 0x10000).DefaultIfEmpty(0u).Max() ?? 0;
         // Doubles from 8 KB while the size is not above that address, up to 64 KB. Example: top
         // 0x2A00 gives 0x4000; top 0x2000 also gives 0x4000, because End is exclusive.
         uint size = 0x2000;
